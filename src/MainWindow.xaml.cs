@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.Data.SqlClient;
 using System.IO;
 using TSL_Tools.SqlTools;
+using SqlTools = TSL_Tools.SqlTools;
 using System.Data.OleDb;
 
 
@@ -37,6 +38,7 @@ namespace PerfmonImportExport {
 
         private void Window_Closing ( Object sender, System.ComponentModel.CancelEventArgs e ) {
             Properties.Settings.Default.ConnectionString = tbSqlConn.Text;
+            Properties.Settings.Default.Save ();
         }
 
 
