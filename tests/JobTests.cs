@@ -54,12 +54,14 @@ namespace PerfmonImportExport.Tests {
         }
 
         [Fact]
-        public void BulkCopyFailureComesBackAsMessage () {
+        public void SqlErrorsReachTheCallerAsSqlExceptionButABulkCopysAsMessage () {
+            TalkToSql tts = new TalkToSql ( standIn.NewDatabase () );
             DataTable table = new DataTable ();
+            Assert.Throws<System.Data.SqlClient.SqlException> ( () => tts.ExecuteReaderTable ( "SELECT * FROM NoSuchTable", out table ) );
             table.Columns.Add ( "id", typeof ( int ) );
             table.Rows.Add ( 1 );
             String message;
-            new TalkToSql ( standIn.NewDatabase () ).ExecuteSqlBulkCopy ( "NoSuchTable", table, out message );
+            tts.ExecuteSqlBulkCopy ( "NoSuchTable", table, out message );
             Assert.Contains ( "NoSuchTable", message );
         }
 
