@@ -176,7 +176,7 @@ namespace PerfmonImportExport {
             } finally {
                 Cursor = prevCursor;
                 // Always shown, even after a failure, with the placeholder path and zero time.
-                tsslMessage.Content = String.Format ( "File Created: {0}  -  Total Time {1} seconds", filePath, totalTime );
+                tsslMessage.Content = String.Format ( "File Created: {0}  -  Total Time {1} seconds", filePath, totalTime.TotalSeconds );
             }
 
         }
@@ -241,9 +241,8 @@ namespace PerfmonImportExport {
         }
 
         private void btnMenuHelpTopic0_Click ( Object sender, RoutedEventArgs e ) {
-            // A relative path, resolved against the working directory and opened with the
-            // associated program.
-            Process.Start("Help File.rtf");
+            // The help file in the program's folder, opened with the associated program.
+            Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Help File.rtf"));
         }
 
     }

@@ -182,7 +182,10 @@ namespace PerfmonImportExport {
             }
 
             // Write the counter info to database after the samples table has been written to database
-            WriteCounterInfoDataToDatabase ();
+            result = WriteCounterInfoDataToDatabase ();
+            if ( result != "" ) {
+                return result;
+            }
 
             String returnMessage = String.Format ( "Added {0} unique counter instance sets of data: Starting CategoryId={1} Starting CounterId={2} Starting InstanceId={3}", numberOfCountersInFile, startingCounterCategoryId, startingCounterId, startingInstanceId );
             return returnMessage;
@@ -255,8 +258,10 @@ namespace PerfmonImportExport {
             }
 
             tts.ExecuteSqlBulkCopy ( "TSL_StagingTableForPerfmonImports", dt, out returnMessage );
-
-            
+            // A failed copy of the counter names is returned without running the update.
+            if ( returnMessage != "" ) {
+                return returnMessage;
+            }
 
             int rowCountOfUpdate;
             String sql = String.Format ( Sql_UPDATEPERFMONIMPORT, this.loadTestRunId );
@@ -277,9 +282,9 @@ namespace PerfmonImportExport {
                 AddFirstDataRowFromCsvLine ( ref table, CsvFileFirstLine, startingInstanceId );
                 while ( sr.Peek () != -1 ) {
                     String CsvFileDataLine = sr.ReadLine ();
-                    // Quotes are stripped and empty fields dropped before the values are placed by
-                    // position. Values after a blank field therefore move one column left.
-                    table.Rows.Add ( CsvFileDataLine.Replace ( "\"", "" ).Split ( new string[] { "," }, StringSplitOptions.RemoveEmptyEntries ) );
+                    // Quotes are stripped before the values are placed by position. Empty fields are
+                    // kept, so the values after them stay in their own columns.
+                    table.Rows.Add ( CsvFileDataLine.Replace ( "\"", "" ).Split ( new string[] { "," }, StringSplitOptions.None ) );
                 }
             }
             return PivotTable ( table, "InstanceId" );
@@ -346,7 +351,7 @@ namespace PerfmonImportExport {
             if ( iParenthesis == -1 )
                 p.instanceName = noInstance;
             else {
-                int instanceNameLength = ( p.categoryName.IndexOf ( ")" ) ) - ( iParenthesis + 1 );
+                int instanceNameLength = ( p.categoryName.LastIndexOf ( ")" ) ) - ( iParenthesis + 1 );
                 p.instanceName = p.categoryName.Substring ( iParenthesis + 1, instanceNameLength );
                 p.categoryName = p.categoryName.Substring ( 0, iParenthesis );
             }

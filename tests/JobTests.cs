@@ -16,6 +16,9 @@ namespace PerfmonImportExport.Tests {
         // MainWindow's queries.
         const String GetRunsSql = "SELECT LoadTestRunId AS 'Run #', LoadTestName, StartTime, RunDuration, [Description] FROM LoadTestRun WHERE Outcome != 'InProgress' ORDER BY LoadTestRunId DESC";
         const String MachinesSql = "SELECT DISTINCT MachineName FROM LoadTestPerformanceCounterCategory WHERE LoadTestRunId = {0}";
+        // The imported samples with their instance names.
+        const String SamplesSql = @"SELECT i.InstanceName, s.TestRunIntervalId, s.ComputedValue FROM LoadTestPerformanceCounterSample s
+JOIN LoadTestPerformanceCounterInstance i ON i.LoadTestRunId = s.LoadTestRunId AND i.InstanceId = s.InstanceId ORDER BY i.InstanceName, s.TestRunIntervalId";
 
         private SqlServerStandInFixture standIn;
 
@@ -72,14 +75,23 @@ namespace PerfmonImportExport.Tests {
             Assert.StartsWith ( "Added 2 unique counter instance sets", message );
 
             DataTable samples;
-            new TalkToSql ( conn ).ExecuteReaderTable ( @"SELECT i.InstanceName, s.TestRunIntervalId, s.ComputedValue FROM LoadTestPerformanceCounterSample s
-JOIN LoadTestPerformanceCounterInstance i ON i.LoadTestRunId = s.LoadTestRunId AND i.InstanceId = s.InstanceId ORDER BY i.InstanceName, s.TestRunIntervalId", out samples );
+            new TalkToSql ( conn ).ExecuteReaderTable ( SamplesSql, out samples );
             Assert.Equal ( new [] { "_Total 1 2.5", "_Total 2 3.5", "systemdiagnosticsperfcounterlibsingleinstance 1 20", "systemdiagnosticsperfcounterlibsingleinstance 2 30" },
                 samples.Rows.Cast<DataRow> ().Select ( r => String.Join ( " ", r.ItemArray ) ) );
 
             List<String> machines;
             new TalkToSql ( conn ).ExecuteReaderStringList ( String.Format ( MachinesSql, 1 ), out machines, "" );
             Assert.Equal ( new [] { "M1" }, machines );
+
+            // An instance name holding parentheses stays whole, and an empty cell keeps the cells
+            // after it in their own counters' columns.
+            conn = standIn.NewDatabase ();
+            String file = standIn.WriteCsv ( "cells.csv", "2026-01-01 09:59:50", 15 );
+            File.WriteAllText ( file, File.ReadAllText ( file ).Replace ( "Processor(_Total)", "Network Interface(Intel(R) PRO_1000)" ).Replace ( "\"2.5\"", "\"\"" ) );
+            Assert.StartsWith ( "Added 2 unique counter instance sets", Import ( conn, file ) );
+            new TalkToSql ( conn ).ExecuteReaderTable ( SamplesSql, out samples );
+            Assert.Equal ( new [] { "Intel(R) PRO_1000 1 -1", "Intel(R) PRO_1000 2 3.5", "systemdiagnosticsperfcounterlibsingleinstance 1 20", "systemdiagnosticsperfcounterlibsingleinstance 2 30" },
+                samples.Rows.Cast<DataRow> ().Select ( r => String.Join ( " ", r.ItemArray ) ) );
         }
 
         [Fact]
@@ -91,6 +103,11 @@ JOIN LoadTestPerformanceCounterInstance i ON i.LoadTestRunId = s.LoadTestRunId A
             Assert.StartsWith ( "Sample Rate of data file was incorrect", Import ( conn, standIn.WriteCsv ( "rate.csv", "2026-01-01 10:00:05", 10 ) ) );
             Assert.Contains ( "was outside the range of the test times", Import ( conn, standIn.WriteCsv ( "outside.csv", "2026-01-01 11:00:00", 15 ) ) );
             Assert.Throws<InvalidDataException> ( () => Import ( conn, standIn.WriteCsv ( "notcsv.csv", "2026-01-01 10:00:05", 15, "Time" ) ) );
+            // A counter name too long for the staging table: the failed copy of the counter names
+            // is reported, not success.
+            String longName = standIn.WriteCsv ( "longname.csv", "2026-01-01 10:00:05", 15 );
+            File.WriteAllText ( longName, File.ReadAllText ( longName ).Replace ( "\\M1\\", "\\M2\\" ).Replace ( "Available MBytes", new String ( 'x', 300 ) ) );
+            Assert.DoesNotContain ( "Added", Import ( conn, longName ) );
         }
 
         [Fact]
