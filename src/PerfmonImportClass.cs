@@ -56,9 +56,9 @@ namespace PerfmonImportExport {
         private int numberOfCountersInFile = 0;
 
         /// <summary>
-        /// Scratch index reused across GetNameFromCsvEntry calls.
+        /// Position of the backslash that GetNameFromCsvEntry last looked for.
         /// </summary>
-        private int iTemp = 0;
+        private int iBackslash = 0;
 
         #endregion
 
@@ -333,18 +333,18 @@ namespace PerfmonImportExport {
             PerfmonObjectProperties p = new PerfmonObjectProperties();
             if ( !csvEntry.StartsWith ( "\\\\" ) )
                 throw new Exception ( String.Format ( "Invalid csv file entry for Perfmon Import used. {0}", csvEntry ) );
-            iTemp = csvEntry.IndexOf ( "\\", 2 );
-            if ( iTemp == -1 )
+            iBackslash = csvEntry.IndexOf ( "\\", 2 );
+            if ( iBackslash == -1 )
                 throw new Exception ( String.Format ( "Invalid csv file entry for Perfmon Import used. {0}", csvEntry ) );
-            p.machineName = csvEntry.Substring ( 2, iTemp - 2 );
-            int index = iTemp + 1;
-            iTemp = csvEntry.IndexOf ( "\\", index );
-            if ( iTemp == -1 )
+            p.machineName = csvEntry.Substring ( 2, iBackslash - 2 );
+            int index = iBackslash + 1;
+            iBackslash = csvEntry.IndexOf ( "\\", index );
+            if ( iBackslash == -1 )
                 throw new Exception ( String.Format ( "Invalid csv file entry for Perfmon Import used. {0}", csvEntry ) );
-            p.categoryName = csvEntry.Substring ( index, iTemp - index );
-            index = iTemp + 1;
-            iTemp = csvEntry.IndexOf ( "\\", index );
-            if ( iTemp != -1 )
+            p.categoryName = csvEntry.Substring ( index, iBackslash - index );
+            index = iBackslash + 1;
+            iBackslash = csvEntry.IndexOf ( "\\", index );
+            if ( iBackslash != -1 )
                 throw new Exception ( String.Format ( "Invalid csv file entry for Perfmon Import used. {0}", csvEntry ) );
             p.counterName = csvEntry.Substring ( index );
             int iParenthesis = p.categoryName.IndexOf ( "(" );
