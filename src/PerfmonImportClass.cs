@@ -147,15 +147,13 @@ namespace PerfmonImportExport {
             // example, 15:00:00 to 15:00:15 gives 15, which must equal the run's IntervalSpan.
             int sampleRateFromFile = Convert.ToInt32 ( sampleRateTimeSpan.TotalSeconds );
             if ( sampleRateFromFile != sampleIntervalSize ) {
-                String returnMessage1 = String.Format ( "Sample Rate of data file was incorrect. Please rebuild CSV file.\r\nTestRunSampleRate = {0}; CSVSampleRate = {1}", sampleIntervalSize, sampleRateFromFile );
-                return returnMessage1;
+                return String.Format ( "Sample Rate of data file was incorrect. Please rebuild CSV file.\r\nTestRunSampleRate = {0}; CSVSampleRate = {1}", sampleIntervalSize, sampleRateFromFile );
             }
 
             
             startingColumnIndex = GetStartingTimeStampColumnIndex ();
             if ( startingColumnIndex == 0 ) {
-                String returnMessage2 = String.Format ( "No data added since the sample times for data ({0} to {1}) was outside the range of the test times", dataToImport.Columns [2].ColumnName, dataToImport.Columns [dataToImport.Columns.Count - 1].ColumnName );
-                return returnMessage2;
+                return String.Format ( "No data added since the sample times for data ({0} to {1}) was outside the range of the test times", dataToImport.Columns [2].ColumnName, dataToImport.Columns [dataToImport.Columns.Count - 1].ColumnName );
             }
             endingColumnIndex = GetEndingTimeStampColumnIndex ( startingColumnIndex );
 
@@ -169,8 +167,7 @@ namespace PerfmonImportExport {
 
             // Zero when every counter row belonged to a machine in machineList.
             if ( numberOfCountersInFile == 0 ) {
-                String returnMessage2 = String.Format("No data added since the counters in the CSV file had already been added", dataToImport.Columns[2].ColumnName, dataToImport.Columns[dataToImport.Columns.Count - 1].ColumnName);
-                return returnMessage2;
+                return "No data added since the counters in the CSV file had already been added";
             }
 
             // execute bulk copy to destination table
@@ -187,8 +184,7 @@ namespace PerfmonImportExport {
                 return result;
             }
 
-            String returnMessage = String.Format ( "Added {0} unique counter instance sets of data: Starting CategoryId={1} Starting CounterId={2} Starting InstanceId={3}", numberOfCountersInFile, startingCounterCategoryId, startingCounterId, startingInstanceId );
-            return returnMessage;
+            return String.Format ( "Added {0} unique counter instance sets of data: Starting CategoryId={1} Starting CounterId={2} Starting InstanceId={3}", numberOfCountersInFile, startingCounterCategoryId, startingCounterId, startingInstanceId );
         }
 
         private bool AddInstanceToDataTable(int rowId)
@@ -212,7 +208,7 @@ namespace PerfmonImportExport {
                 Double dblValue;
                 if ( !Double.TryParse ( dataToImport.Rows [rowId] [colId].ToString (), out dblValue ) )
                     dblValue = -1;
-                Int64 int64Value = ( Int64 ) ( dblValue * ( Int64 ) Math.Pow ( 10, 7 ) );
+                Int64 int64Value = ( Int64 ) ( dblValue * Math.Pow ( 10, 7 ) );
                 perfmonSamples.Rows.Add ( new object [] {
                                      loadTestRunId                                              //Int32     LoadTestRunId
                                     , newRunIntervalId++                                        //Int32     TestRunIntervalId
@@ -368,7 +364,7 @@ namespace PerfmonImportExport {
             long tempLong = dt.ToFileTime ();
             if ( use100nsec )
                 return tempLong;
-            return tempLong / ( long ) 1000;            
+            return tempLong / 1000;            
         }
 
         /// <summary>
